@@ -16,7 +16,7 @@ namespace CustodianCRMPlugin
 
         /// <summary>
         /// A parse or field-read failure never escapes the constructor; the message ends up in
-        /// Error, replacing any service error.
+        /// Error unless the service already reported one.
         /// </summary>
         protected EntityBase(string json)
         {
@@ -35,7 +35,7 @@ namespace CustodianCRMPlugin
             }
             catch (Exception ex)
             {
-                Error = ex.Message;
+                Error = Error ?? ex.Message;
             }
         }
 
