@@ -61,7 +61,8 @@ namespace RecordsService
                     return;
                 }
 
-                using (var response = context.Response)
+                var response = context.Response;
+                try
                 {
                     string body;
                     using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
@@ -80,6 +81,11 @@ namespace RecordsService
                     response.ContentType = "application/json";
                     response.ContentLength64 = data.Length;
                     response.OutputStream.Write(data, 0, data.Length);
+                }
+                finally
+                {
+                    // Close, not Dispose: Dispose aborts the connection that the client keeps alive.
+                    response.Close();
                 }
             }
         }
