@@ -185,7 +185,7 @@ namespace CustodianCRMPlugin
             if (string.IsNullOrEmpty(custodianUrl))
                 custodianUrl = "https://custodian-app.example/";
 
-            return $"{custodianUrl}/api2-anon/Retrieve/ByCode";
+            return $"{custodianUrl.TrimEnd('/')}/api2-anon/Retrieve/ByCode";
         }
     }
 }

@@ -72,8 +72,9 @@ namespace CustodianCRMPlugin
         }
 
         /// <summary>
-        /// Reads each field with the indexer, so a missing key throws; the base constructor turns
-        /// that into Error.
+        /// Reads Id, Code, ServerRelativeUrl and Title with the indexer, so a missing key throws and
+        /// the base constructor turns that into Error; ParentCode, ParentTitle and Status may be
+        /// missing, as for an item without a parent, and then stay null.
         /// </summary>
         protected override void Initialise(Dictionary<string, object> properties)
         {
@@ -81,9 +82,9 @@ namespace CustodianCRMPlugin
             Code = properties["Code"] as string;
             ServerRelativeUrl = properties["ServerRelativeUrl"] as string;
             Title = properties["Title"] as string;
-            ParentCode = properties["ParentCode"] as string;
-            ParentTitle = properties["ParentTitle"] as string;
-            Status = properties["Status"] as string;
+            ParentCode = properties.ContainsKey("ParentCode") ? properties["ParentCode"] as string : null;
+            ParentTitle = properties.ContainsKey("ParentTitle") ? properties["ParentTitle"] as string : null;
+            Status = properties.ContainsKey("Status") ? properties["Status"] as string : null;
 
             // Number takes priority; ParentalNumber is used only when Number is absent, and
             // ToString covers non-string values.
@@ -140,7 +141,9 @@ namespace CustodianCRMPlugin
             StringBuilder sb = new StringBuilder();
             Dictionary<string, object> child = null;
             List<object> arraylist = null;
-            Regex regex = new Regex(@"\\u([0-9a-z]{4})", RegexOptions.IgnoreCase);
+            // A \u escape counts only after an even run of backslashes, so an escaped backslash
+            // followed by 'u' stays text.
+            Regex regex = new Regex(@"(?<=(?<!\\)(?:\\\\)*)\\u([0-9a-z]{4})", RegexOptions.IgnoreCase);
             int autokeyindex = 0;
             for (int i = start; i < json.Length; i++)
             {
@@ -242,7 +245,7 @@ namespace CustodianCRMPlugin
 
         private static string DecodeString(Regex regex, string str)
         {
-            return Regex.Unescape(regex.Replace(str, match => char.ConvertFromUtf32(Int32.Parse(match.Groups[1].Value, System.Globalization.NumberStyles.HexNumber))));
+            return Regex.Unescape(regex.Replace(str, match => ((char)Int32.Parse(match.Groups[1].Value, System.Globalization.NumberStyles.HexNumber)).ToString()));
         }
     }
 

@@ -137,7 +137,7 @@ namespace CustodianCRMPlugin
 			// string unchanged.
 			spHostUrl = WebUtility.UrlEncode(spHostUrl);
 			var url = string.Format("{0}/API/Provision/?SPHostUrl={1}&APIKey={2}",
-				custodianUrl, spHostUrl, apiKey);
+				custodianUrl.TrimEnd('/'), spHostUrl, apiKey);
 			return url;
 		}
 

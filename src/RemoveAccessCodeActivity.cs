@@ -118,8 +118,8 @@ namespace CustodianCRMPlugin
         }
 
         /// <summary>
-        /// A null or empty base falls back to the default host, which already ends in a slash,
-        /// giving a double slash before the path.
+        /// A null or empty base falls back to the default host; a trailing slash on the base is
+        /// dropped, so one slash comes before the path.
         /// </summary>
         public static string GetCustodianRemoveAccessUrl(string custodianUrl, string spHostUrl, string apiKey, Guid type)
         {
@@ -129,7 +129,7 @@ namespace CustodianCRMPlugin
             // The host URL is encoded because it contains its own scheme and slashes; the API key
             // is appended unencoded.
             spHostUrl = WebUtility.UrlEncode(spHostUrl);
-            var postback = $"{custodianUrl}/Provisionable/{type.ToString("D")}/RemoveAccessByCode/?SPHostUrl={spHostUrl}&APIKey={apiKey}";
+            var postback = $"{custodianUrl.TrimEnd('/')}/Provisionable/{type.ToString("D")}/RemoveAccessByCode/?SPHostUrl={spHostUrl}&APIKey={apiKey}";
             return postback;
         }
 

@@ -74,6 +74,16 @@ namespace CustodianCRMPlugin.Tests
         }
 
         [Fact]
+        public void ParentAndStatusMayBeMissing()
+        {
+            var root = new ProvisionedItem("{\"Id\":\"i1\",\"Code\":\"C1\",\"ServerRelativeUrl\":\"/sites/a/C1\",\"Title\":\"T\"}");
+
+            Assert.Null(root.Error);
+            Assert.Null(root.ParentCode);
+            Assert.True(root.IsProvisioned);
+        }
+
+        [Fact]
         public void NumberWinsOverParentalNumber()
         {
             var both = new ProvisionedItem("{" + Item + ",\"Number\":\"5\",\"ParentalNumber\":\"9\"}");
@@ -105,7 +115,7 @@ namespace CustodianCRMPlugin.Tests
         {
             Assert.Equal("https://records.test/API/Provision/?SPHostUrl=https%3A%2F%2Fsp.test%2Fsites%2Fa&APIKey=k",
                 ProvisioningCodeActivity.GetCustodianProvisionUrl("https://records.test", "https://sp.test/sites/a", "k"));
-            Assert.StartsWith("https://custodian.example//API/Provision/",
+            Assert.StartsWith("https://custodian.example/API/Provision/",
                 ProvisioningCodeActivity.GetCustodianProvisionUrl("", "x", "k"));
         }
 
@@ -116,9 +126,9 @@ namespace CustodianCRMPlugin.Tests
                 GrantAccessCodeActivity.GetCustodianGrantAccessUrl("https://records.test", "https://sp.test", "k", Type));
             Assert.Equal("https://records.test/Provisionable/11111111-2222-3333-4444-555555555555/RemoveAccessByCode/?SPHostUrl=https%3A%2F%2Fsp.test&APIKey=k",
                 RemoveAccessCodeActivity.GetCustodianRemoveAccessUrl("https://records.test", "https://sp.test", "k", Type));
-            Assert.StartsWith("https://custodian-app.example//Provisionable/",
+            Assert.StartsWith("https://custodian-app.example/Provisionable/",
                 GrantAccessCodeActivity.GetCustodianGrantAccessUrl(null, "x", "k", Type));
-            Assert.StartsWith("https://custodian-app.example//Provisionable/",
+            Assert.StartsWith("https://custodian-app.example/Provisionable/",
                 RemoveAccessCodeActivity.GetCustodianRemoveAccessUrl("", "x", "k", Type));
         }
 
@@ -126,7 +136,7 @@ namespace CustodianCRMPlugin.Tests
         public void ItemByCodeUrl()
         {
             Assert.Equal("https://records.test/api2-anon/Retrieve/ByCode", GetItemDetailsCodeActivity.GetItemByCodeUrl("https://records.test"));
-            Assert.Equal("https://custodian-app.example//api2-anon/Retrieve/ByCode", GetItemDetailsCodeActivity.GetItemByCodeUrl(null));
+            Assert.Equal("https://custodian-app.example/api2-anon/Retrieve/ByCode", GetItemDetailsCodeActivity.GetItemByCodeUrl(null));
         }
 
         [Fact]

@@ -101,10 +101,10 @@ namespace CustodianCRMPlugin.Tests
         {
             var code = ProvisionParentAndChild().Child["Code"];
 
-            var granted = Run(new GrantAccessCodeActivity(), "Code=" + code, "UserNames=carol; dave;", "AddToMy=True");
+            var granted = Run(new GrantAccessCodeActivity(), "Code=" + code, "UserNames=carol; dave; CONTOSO\\ursula;", "AddToMy=True");
 
             Assert.Equal(true, granted["Success"]);
-            Assert.Equal($"{{\"Code\":\"{code}\",\"Access\":{{\"carol\":\"1073741830\",\"dave\":\"1073741830\"}}}}", granted["JsonResp"]);
+            Assert.Equal($"{{\"Code\":\"{code}\",\"Access\":{{\"carol\":\"1073741830\",\"dave\":\"1073741830\",\"CONTOSO\\\\ursula\":\"1073741830\"}}}}", granted["JsonResp"]);
         }
 
         [Fact]
