@@ -145,17 +145,17 @@ namespace CustodianCRMPlugin
                 throw new InvalidPluginExecutionException("Empty value for item code");
             }
 
-            var customResponse = GetItem(GetItemByCodeUrl(CustodianUrl.Get(context)), type, code, APIKey.Get(context), SPHostUrl.Get(context));
-            JsonResp.Set(context, customResponse.JsonResponse);
-            ID.Set(context, customResponse.Id);
-            Code.Set(context, customResponse.Code);
-            ServerRelativeUrl.Set(context, customResponse.ServerRelativeUrl);
-            IsProvisioned.Set(context, customResponse.IsProvisioned);
-            Number.Set(context, customResponse.Number);
-            Title.Set(context, customResponse.Title);
-            ParentTitle.Set(context, customResponse.ParentTitle);
-            Status.Set(context, customResponse.Status);
-            ParentCode.Set(context, customResponse.ParentCode);
+            var response = GetItem(GetItemByCodeUrl(CustodianUrl.Get(context)), type, code, APIKey.Get(context), SPHostUrl.Get(context));
+            JsonResp.Set(context, response.JsonResponse);
+            ID.Set(context, response.Id);
+            Code.Set(context, response.Code);
+            ServerRelativeUrl.Set(context, response.ServerRelativeUrl);
+            IsProvisioned.Set(context, response.IsProvisioned);
+            Number.Set(context, response.Number);
+            Title.Set(context, response.Title);
+            ParentTitle.Set(context, response.ParentTitle);
+            Status.Set(context, response.Status);
+            ParentCode.Set(context, response.ParentCode);
         }
 
 

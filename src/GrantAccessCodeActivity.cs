@@ -114,15 +114,15 @@ namespace CustodianCRMPlugin
             }
 
             // RoleId defaults to 1073741830 when not set; AddToMy defaults to false.
-            var customResponse = GrantAccess(GetCustodianGrantAccessUrl(CustodianUrl.Get(context), SPHostUrl.Get(context), APIKey.Get(context), type), 
+            var response = GrantAccess(GetCustodianGrantAccessUrl(CustodianUrl.Get(context), SPHostUrl.Get(context), APIKey.Get(context), type), 
                 Code.Get(context), UserNames.Get(context), RoleId.Get(context), AddToMy.Get(context));
             // Parse failures also set Error, so an unreadable reply fails the step here too.
-            if (!string.IsNullOrEmpty(customResponse.Error))
-                throw new InvalidPluginExecutionException(customResponse.Error);
+            if (!string.IsNullOrEmpty(response.Error))
+                throw new InvalidPluginExecutionException(response.Error);
 
-            JsonResp.Set(context, customResponse.JsonResponse);
+            JsonResp.Set(context, response.JsonResponse);
             // Only reached when Error is empty, so Success is always true when set.
-            Success.Set(context, string.IsNullOrEmpty(customResponse.Error));
+            Success.Set(context, string.IsNullOrEmpty(response.Error));
         }
 
         /// <summary>

@@ -102,19 +102,19 @@ namespace CustodianCRMPlugin
 
             // Code and user names are not checked here; a null value is sent as an empty JSON
             // string.
-            var customResponse = RemoveAccess(
+            var response = RemoveAccess(
                 GetCustodianRemoveAccessUrl(CustodianUrl.Get(context), SPHostUrl.Get(context), APIKey.Get(context), type),
                 Code.Get(context), 
                 UserNames.Get(context));
 
             // Any error text, whether from the service or from a failed parse of its reply, fails
             // the whole workflow step.
-            if (!string.IsNullOrEmpty(customResponse.Error))
-                throw new InvalidPluginExecutionException(customResponse.Error);
+            if (!string.IsNullOrEmpty(response.Error))
+                throw new InvalidPluginExecutionException(response.Error);
 
-            JsonResp.Set(context, customResponse.JsonResponse);
+            JsonResp.Set(context, response.JsonResponse);
             // Reached only when Error is empty, so this output is always true when it is set.
-            Success.Set(context, string.IsNullOrEmpty(customResponse.Error));
+            Success.Set(context, string.IsNullOrEmpty(response.Error));
         }
 
         /// <summary>
