@@ -136,8 +136,7 @@ namespace CustodianCRMPlugin
 
             // Encoding keeps the host URL's own ':' and '/' from being read as part of this query.
             spHostUrl = WebUtility.UrlEncode(spHostUrl);
-            var postback = $"{custodianUrl.TrimEnd('/')}/Provisionable/{type.ToString("D")}/GrantAccessByCode/?SPHostUrl={spHostUrl}&APIKey={apiKey}";
-            return postback;
+            return $"{custodianUrl.TrimEnd('/')}/Provisionable/{type.ToString("D")}/GrantAccessByCode/?SPHostUrl={spHostUrl}&APIKey={apiKey}";
         }
 
         public static SecurityResultItem GrantAccess(string url, string code, string userNames, int roleId, bool addToMy)

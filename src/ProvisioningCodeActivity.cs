@@ -136,9 +136,8 @@ namespace CustodianCRMPlugin
 			// Only SPHostUrl is URL-encoded; the API key and Custodian URL go into the query
 			// string unchanged.
 			spHostUrl = WebUtility.UrlEncode(spHostUrl);
-			var url = string.Format("{0}/API/Provision/?SPHostUrl={1}&APIKey={2}",
+			return string.Format("{0}/API/Provision/?SPHostUrl={1}&APIKey={2}",
 				custodianUrl.TrimEnd('/'), spHostUrl, apiKey);
-			return url;
 		}
 
 		public static ProvisionedItem Provision(string provisionUrl, bool secure, Guid type, string parentCode, string templateId, string title, string interestedParties, string defaultProperties)

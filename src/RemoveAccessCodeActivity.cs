@@ -129,8 +129,7 @@ namespace CustodianCRMPlugin
             // The host URL is encoded because it contains its own scheme and slashes; the API key
             // is appended unencoded.
             spHostUrl = WebUtility.UrlEncode(spHostUrl);
-            var postback = $"{custodianUrl.TrimEnd('/')}/Provisionable/{type.ToString("D")}/RemoveAccessByCode/?SPHostUrl={spHostUrl}&APIKey={apiKey}";
-            return postback;
+            return $"{custodianUrl.TrimEnd('/')}/Provisionable/{type.ToString("D")}/RemoveAccessByCode/?SPHostUrl={spHostUrl}&APIKey={apiKey}";
         }
 
         public static SecurityResultItem RemoveAccess(string url, string code, string userNames)
